@@ -3,6 +3,7 @@
 # passes its own arguments on to the program (--auto-action ..., --self-test-gui).
 #   VALNORIO_WORLD             where the stand-in world is laid (default: .world in this checkout)
 #   UNINSTALL_MODE=1           builds and starts the uninstall-mode exe instead
+#   RUN_AS=USER                runs the program as that user, who is no administrator here
 #   VALNORIO_RELEASE_INFO_URL  where the update check reads (default: stubs/release.json, served
 #                              here on 127.0.0.1)
 set -euo pipefail
@@ -16,23 +17,7 @@ if [ "${UNINSTALL_MODE:-}" = 1 ]; then
 fi
 dotnet build "$here/src/Valnorio.csproj" -nologo -v q "${mode_args[@]}" >&2
 
-# The stand-in Windows folders, two Premiere Pro installs and the font API library.
-mkdir -p "$world/AppData/Roaming" "$world/AppData/Local" "$world/Program Files (x86)/Common Files" \
-    "$world/home" "$world/lib"
-for year in 2023 2024; do
-    premiere="$world/Program Files/Adobe/Adobe Premiere Pro $year"
-    mkdir -p "$premiere/CEP/extensions"
-    [ "$premiere/Adobe Premiere Pro.exe" -nt "$here/stubs/premiere.c" ] ||
-        gcc -o "$premiere/Adobe Premiere Pro.exe" "$here/stubs/premiere.c"
-done
-[ "$world/lib/libwinfont.so" -nt "$here/stubs/winfont.c" ] ||
-    gcc -shared -fPIC -o "$world/lib/libwinfont.so" "$here/stubs/winfont.c"
-cat > "$exe_dir/Valnorio.exe.config" <<EOF
-<configuration>
-  <dllmap dll="gdi32.dll" target="$world/lib/libwinfont.so" />
-  <dllmap dll="user32.dll" target="$world/lib/libwinfont.so" />
-</configuration>
-EOF
+bash "$here/stubs/world.sh" "$world" "$exe_dir"
 
 # The product site's release info.
 if [ -z "${VALNORIO_RELEASE_INFO_URL:-}" ]; then
@@ -47,8 +32,17 @@ if [ -z "${VALNORIO_RELEASE_INFO_URL:-}" ]; then
     done
 fi
 
+run_as=()
+if [ -n "${RUN_AS:-}" ]; then
+    chmod -R a+rwX "$world"
+    run_as=(setpriv --reuid="$RUN_AS" --regid="$(id -g "$RUN_AS")" --clear-groups)
+fi
 rc=0
-env HOME="$world/home" APPDATA="$world/AppData/Roaming" LOCALAPPDATA="$world/AppData/Local" \
+"${run_as[@]}" env HOME="$world/home" APPDATA="$world/AppData/Roaming" LOCALAPPDATA="$world/AppData/Local" \
     ProgramFiles="$world/Program Files" "CommonProgramFiles(x86)=$world/Program Files (x86)/Common Files" \
     mono "$exe_dir/Valnorio.exe" "$@" || rc=$?
+# An instance that relaunched itself for admin rights still reads the release info from here.
+while pgrep -f "$exe_dir/Valnorio.exe" >/dev/null; do
+    sleep 1
+done
 exit $rc
