@@ -254,10 +254,6 @@ namespace CalreRio
                 });
             }
             found.Sort(delegate(PremiereTarget a, PremiereTarget b) { return b.Year.CompareTo(a.Year); });
-            for (int i = 0; i < found.Count; i++)
-            {
-                found[i].SortOrder = i + 1;
-            }
             if (found.Count > 0) bestPremiereExe = found[0].ExecutablePath;
             targets.AddRange(found);
             return targets;
