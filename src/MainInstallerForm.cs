@@ -890,7 +890,8 @@ namespace CalreRio
         /// <summary>
         /// Relaunches this executable through the "runas" verb with "--auto-action &lt;action&gt;",
         /// then closes this window. The elevated instance picks the action up in OnFormShown. The
-        /// mutex is released first so the new instance can acquire it.
+        /// mutex is released first so the new instance can acquire it, and taken back if the
+        /// relaunch fails.
         /// </summary>
         private void ElevateSelf(string action)
         {
@@ -911,6 +912,7 @@ namespace CalreRio
             }
             catch (Exception ex)
             {
+                try { if (_mutex != null) _mutex.WaitOne(0); } catch (AbandonedMutexException) { }
                 ShowMsg("Administrator required", "Windows elevation was cancelled or failed:\n\n" + ex.Message, "warning", "OK", null);
             }
         }
