@@ -589,7 +589,7 @@ namespace CalreRio
                             FileName = parsed.AbsoluteUri,
                             UseShellExecute = true
                         };
-                        System.Diagnostics.Process.Start(psi);
+                        Process.Start(psi);
                     }
                 }
             }
