@@ -136,7 +136,7 @@ namespace CalreRio
 
     internal static class InstallerCore
     {
-        private const string BundleId = "ir.torlalio.valnorio.premiere";
+        public const string BundleId = "ir.torlalio.valnorio.premiere";
         private const string PackageResource = "Valnorio.package.zip";
         private const string ManifestEntry = "CSXS/manifest.xml";
         private const string MarkerFile = "valnorio-target.txt";

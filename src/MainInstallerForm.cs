@@ -1004,7 +1004,7 @@ namespace CalreRio
                         int pct = Math.Min(75, 25 + (done * 25));
                         // The destination folder name is fixed under each target's CepRoot. Later
                         // scans find the copy at this path.
-                        string dest = Path.Combine(target.CepRoot, "ir.torlalio.valnorio.premiere");
+                        string dest = Path.Combine(target.CepRoot, InstallerCore.BundleId);
                         SetProgress(pct, "Installing Valnorio v" + _packageVersion + " -> " + target.ShortLabel);
                         AddLog("Extracting files to: " + dest);
                         InstallerCore.ExtractEmbeddedExtensionTo(dest);
